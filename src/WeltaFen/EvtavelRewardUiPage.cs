@@ -4,10 +4,7 @@ using System.IO;
 using System.Linq;
 using UnityEngine;
 using fastJSON;
-using MelribexGuiUtils.Bindings;
-using MelribexGuiUtils;
-using MelribexGuiUtils.Services;
-using RedeemSystem;
+using static WeltaFen.RedeemSystem;
 namespace WeltaFen {
 internal static class EvtavelRedeemDataService {
   public static RedeemCodesData CurrentData { get; private set; } = new RedeemCodesData();
@@ -120,10 +117,10 @@ public sealed class EvtavelSupportGrantResult {
   public string TransactionId { get; internal set; }
   public string Message { get; internal set; }
   /// <summary>
-  /// Queued and AlreadyProcessed count as success along with Applied, so a repeated transaction id
+  /// Queued and AlreadyProcessed count as success along with Success, so a repeated transaction id
   /// is not reported as failure.
   /// </summary>
-  public bool Succeeded { get { return Status == EvtavelSupportGrantStatus.Applied || Status == EvtavelSupportGrantStatus.AlreadyProcessed || Status == EvtavelSupportGrantStatus.Queued; } }
+  public bool Succeeded { get { return Status == EvtavelSupportGrantStatus.Success || Status == EvtavelSupportGrantStatus.AlreadyProcessed || Status == EvtavelSupportGrantStatus.Queued; } }
 }
 public static class EvtavelSupportApi {
   public static EvtavelSupportGrantResult GrantTokens(string steamId64, int amount, string transactionId) {

@@ -261,8 +261,8 @@ namespace WeltaFen
         {
             Sprite sprite;
             if (!string.IsNullOrEmpty(key) && icons.TryGetValue(key, out sprite) && sprite != null)
-                return Evtavel.ExternalAssets.ExternalAssetSystem.GetIcon(key, sprite);
-            return Evtavel.ExternalAssets.ExternalAssetSystem.GetIcon(key, fallback);
+                return ExternalAssetSystem.GetIcon(key, sprite);
+            return ExternalAssetSystem.GetIcon(key, fallback);
         }
     }
 }

@@ -142,7 +142,7 @@ namespace WeltaFen
             else
             {
                 RewardsUI.Init();
-                string iconsPath = Path.Combine(EvtavelPaths.Assets, "Icons", "Rewards");
+                string iconsPath = Path.Combine(EvtavelPaths.AssetsRoot, "Icons", "Rewards");
                 if (!Directory.Exists(iconsPath))
                 {
                     Directory.CreateDirectory(iconsPath);
