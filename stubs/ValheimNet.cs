@@ -226,6 +226,17 @@ public class ZNet : MonoBehaviour
         return serverPeer;
     }
 
+    /// <summary>Server side: accepts game clients on this loopback port.</summary>
+    public void Listen(System.Net.IPAddress address, int port) => TcpSocket.Listen(address, port, this);
+
+    /// <summary>Client side: joins the server at this address as the given Steam user.</summary>
+    public TcpSocket Connect(string host, int port, string steamId, string playerName)
+    {
+        TcpSocket socket = TcpSocket.Connect(host, port, steamId, playerName);
+        socket.Start(Connect(socket), this);
+        return socket;
+    }
+
     public void Disconnect(ZNetPeer peer)
     {
         m_peers.Remove(peer);
@@ -327,6 +338,119 @@ public class MemorySocket : ISocket
         foreach (object parameter in parameters) args.WriteObject(parameter);
         message.Write(args);
         ZRoutedRpc.instance.Receive(peer, new ZPackage(message.GetArray()));
+    }
+}
+
+/// <summary>
+/// A TCP connection between two games on this machine. Each message is an int32 length and a
+/// ZPackage; the first message from a client names its Steam ID and player name. Messages that
+/// come in are handled on the main thread, in the next frame.
+/// </summary>
+public class TcpSocket : ISocket
+{
+    private readonly System.Net.Sockets.TcpClient client;
+    private readonly Stream stream;
+    private readonly string hostName;
+    private volatile bool connected = true;
+    public int MessagesIn;
+
+    private TcpSocket(System.Net.Sockets.TcpClient client, string hostName)
+    {
+        this.client = client;
+        this.hostName = hostName;
+        stream = client.GetStream();
+    }
+
+    public string GetHostName() => hostName;
+    public bool IsConnected() => connected;
+
+    public void Send(ZPackage pkg)
+    {
+        byte[] data = pkg.GetArray();
+        try
+        {
+            lock (stream)
+            {
+                stream.Write(BitConverter.GetBytes(data.Length), 0, 4);
+                stream.Write(data, 0, data.Length);
+            }
+        }
+        catch (IOException) { connected = false; }
+    }
+
+    internal static TcpSocket Connect(string host, int port, string steamId, string playerName)
+    {
+        var client = new System.Net.Sockets.TcpClient();
+        client.Connect(host, port);
+        var socket = new TcpSocket(client, "0");
+        var hello = new ZPackage();
+        hello.Write(steamId);
+        hello.Write(playerName);
+        socket.Send(hello);
+        return socket;
+    }
+
+    internal static void Listen(System.Net.IPAddress address, int port, ZNet net)
+    {
+        var listener = new System.Net.Sockets.TcpListener(address, port);
+        listener.Start();
+        Debug.Log("[Net] Listening on " + address + ":" + port);
+        new System.Threading.Thread(() =>
+        {
+            while (true)
+            {
+                System.Net.Sockets.TcpClient client = listener.AcceptTcpClient();
+                new System.Threading.Thread(() =>
+                {
+                    try
+                    {
+                        ZPackage hello = Read(client.GetStream());
+                        var socket = new TcpSocket(client, hello.ReadString());
+                        string playerName = hello.ReadString();
+                        FrameLoop.Post(() => socket.Start(net.Join(socket, playerName), net));
+                    }
+                    catch (Exception e) { Debug.Log("[Net] Refused a connection: " + e.Message); }
+                }) { IsBackground = true }.Start();
+            }
+        }) { IsBackground = true }.Start();
+    }
+
+    internal void Start(ZNetPeer peer, ZNet net)
+    {
+        new System.Threading.Thread(() =>
+        {
+            try
+            {
+                while (true)
+                {
+                    ZPackage message = Read(stream);
+                    System.Threading.Interlocked.Increment(ref MessagesIn);
+                    FrameLoop.Post(() => ZRoutedRpc.instance?.Receive(peer, message));
+                }
+            }
+            catch (Exception) { }
+            connected = false;
+            client.Close();
+            FrameLoop.Post(() => net.Disconnect(peer));
+        }) { IsBackground = true }.Start();
+    }
+
+    private static ZPackage Read(Stream stream)
+    {
+        int length = BitConverter.ToInt32(ReadExactly(stream, 4), 0);
+        return new ZPackage(ReadExactly(stream, length));
+    }
+
+    private static byte[] ReadExactly(Stream stream, int count)
+    {
+        var buffer = new byte[count];
+        for (int read = 0; read < count;)
+        {
+            int n = stream.Read(buffer, read, count - read);
+            if (n <= 0) throw new EndOfStreamException();
+            read += n;
+        }
+        return buffer;
     }
 }
 

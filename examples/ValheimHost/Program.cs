@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Concurrent;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using ValheimHost;
 
@@ -8,17 +10,34 @@ using ValheimHost;
 string mode = args.Length > 0 ? args[0].ToLowerInvariant() : "";
 if (mode != "server" && mode != "client")
 {
-    Console.WriteLine("Usage: ValheimHost server|client [--root DIR] [--port 2456] [--steamid ID] [--name NAME]");
+    Console.WriteLine("Usage: ValheimHost server|client [--root DIR] [--port 2456] [--address 127.0.0.1] [--steamid ID] [--name NAME]");
     return 1;
 }
 string root = Option("--root", mode + "-root");
 int port = int.Parse(Option("--port", "2456"));
 string steamId = Option("--steamid", "76561190000000001");
 string name = Option("--name", "Ragnar");
+string address = Option("--address", "127.0.0.1");
 
 Game game = mode == "server" ? Game.StartServer(root) : Game.StartClient(root, steamId);
 Console.WriteLine("[Host] " + mode + " started; config folder " + game.ConfigPath);
-if (!game.IsServer) game.Spawn(name);
+if (game.IsServer) ZNet.instance.Listen(IPAddress.Parse(address), port);
+else
+{
+    try
+    {
+        // The player spawns once the server's first messages are in.
+        TcpSocket server = ZNet.instance.Connect(address, port, steamId, name);
+        Console.WriteLine("[Host] Connected to " + address + ":" + port);
+        for (int i = 0; i < 100 && server.MessagesIn == 0; i++) { game.Frames(); Thread.Sleep(50); }
+        for (int i = 0; i < 5; i++) { game.Frames(); Thread.Sleep(50); }
+    }
+    catch (SocketException)
+    {
+        Console.WriteLine("[Host] No server at " + address + ":" + port + "; playing without one.");
+    }
+    game.Spawn(name);
+}
 game.Frames();
 
 var lines = new BlockingCollection<string>();

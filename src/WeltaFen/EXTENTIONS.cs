@@ -24,11 +24,11 @@ namespace WeltaFen
 
         public static void Decompress(this ZPackage pkg)
         {
-            // Decompress goes through the game's Utils rather than GZipStream, so it is not shown
-            // to be the exact reverse of Compress.
-            byte[] data = Utils.Decompress(pkg.GetArray());
+            // Reads back the byte array that Compress wrote, and leaves the package holding the
+            // gunzipped data at position 0, ready to be read.
+            byte[] data = Utils.Decompress(pkg.ReadByteArray());
             pkg.Clear();
-            pkg.Write(data);
+            pkg.Load(data);
         }
 
         public static string ToTime(this Int32 seconds)

@@ -1,0 +1,101 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Xunit;
+
+namespace WeltaFen.Tests;
+
+public class NetworkTests
+{
+    [Fact]
+    public void JoinSyncSendsKitsShopTokensAndRewardsThatTheClientReads()
+    {
+        var packages = new Dictionary<string, ZPackage>();
+        string root;
+        using (var first = Play.Server())
+        {
+            root = first.Root;
+            File.WriteAllText(first.Config("KitsData.cfg"), "[Starter:ALL:600]\nWood,5\n");
+        }
+        using (var server = Play.Server(root))
+        {
+            var socket = new MemorySocket(Play.SteamId);
+            ZNet.instance.Join(socket, "Ragnar");
+            foreach (string method in new[] { "WeltaFen Kits", "Evtavel_Shop Accept", "WeltaFen Accept" })
+                packages[method] = Play.Last(socket, method).ReadPackage();
+            Assert.Equal(0, Play.Last(socket, "Evtavel_Shop Tokens").ReadInt());
+            Assert.Contains("\"" + Play.SteamId + "\": 0", File.ReadAllText(server.Config("PlayerTokens.json")));
+
+            ZPackage rewards = new ZPackage(packages["WeltaFen Accept"].GetArray());
+            rewards.Decompress();
+            rewards.ReadString();
+            Assert.Equal(28, fastJSON.JSON.ToObject<WeltaFen.DailyRewardData>(rewards.ReadString()).Rewards.Count);
+        }
+
+        using var client = Play.Client();
+        var toServer = new MemorySocket("0");
+        ZNet.instance.Connect(toServer);
+        foreach (var sent in packages) toServer.Invoke(sent.Key, sent.Value);
+        toServer.Invoke("Evtavel_Shop Tokens", 40);
+        Assert.Contains("Starter", client.Chat("/kits"));
+        client.Run("key F9");
+        Assert.Contains("Server Tokens: 40", client.Run("show"));
+    }
+
+    [Fact]
+    public void TokensFromTheAdminFileReachTheJoinedPlayer()
+    {
+        using var server = Play.Server();
+        var socket = new MemorySocket(Play.SteamId);
+        ZNet.instance.Join(socket, "Ragnar");
+        File.WriteAllText(server.Config("AddTokensToPlayer.txt"), Play.SteamId + " 50");
+        server.WaitFor(() => socket.Calls("Evtavel_Shop Tokens").Count == 2);
+        Assert.Equal(50, Play.Last(socket, "Evtavel_Shop Tokens").ReadInt());
+        Assert.Equal("", File.ReadAllText(server.Config("AddTokensToPlayer.txt")));
+        Assert.Contains("\"" + Play.SteamId + "\": 50", File.ReadAllText(server.Config("PlayerTokens.json")));
+    }
+
+    [Fact]
+    public void ChangedConfigFilesReachEveryJoinedClient()
+    {
+        using var server = Play.Server();
+        var socket = new MemorySocket(Play.SteamId);
+        ZNet.instance.Join(socket, "Ragnar");
+        File.WriteAllText(server.Config("KitsData.cfg"), "[Hunter:ALL:60]\nFlint,3\n");
+        File.WriteAllText(server.Config("ShopData.cfg"), "[Bundle=5=#ffffff=false]\nAmber,2\n");
+        File.WriteAllText(server.Config("Editable/DailyRewardsData.cfg"), "Winter,86400\n" + string.Concat(Enumerable.Repeat("Stone,2\n", 28)));
+        server.WaitFor(() => socket.Calls("WeltaFen Kits").Count > 1 && socket.Calls("Evtavel_Shop Accept").Count > 1 && socket.Calls("WeltaFen Accept").Count > 1);
+
+        Assert.Contains("Hunter", Read(Play.Last(socket, "WeltaFen Kits")));
+        Assert.Contains("Bundle", Read(Play.Last(socket, "Evtavel_Shop Accept")));
+        ZPackage rewards = Play.Last(socket, "WeltaFen Accept").ReadPackage();
+        rewards.Decompress();
+        rewards.ReadString();
+        Assert.Contains("Winter", rewards.ReadString());
+    }
+
+    [Fact]
+    public void ClientLogLinesLandInTheServerLog()
+    {
+        var lines = new List<ZPackage>();
+        using (var client = Play.Client())
+        {
+            var toServer = new MemorySocket("0");
+            ZNet.instance.Connect(toServer);
+            LogsModule.SendLogsToSS("Ragnar opened the chest");
+            lines.AddRange(toServer.Calls("UL ServerRewards Log"));
+        }
+        using var server = Play.Server();
+        var socket = new MemorySocket(Play.SteamId);
+        ZNet.instance.Join(socket, "Ragnar");
+        socket.Invoke("UL ServerRewards Log", lines.Single().ReadString());
+        Assert.Contains("Ragnar opened the chest", File.ReadAllText(server.Config("Logs/ServerRewards.log")));
+    }
+
+    private static string Read(ZPackage args)
+    {
+        ZPackage pkg = args.ReadPackage();
+        pkg.Decompress();
+        return pkg.ReadString();
+    }
+}
