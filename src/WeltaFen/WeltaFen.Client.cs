@@ -260,7 +260,7 @@ namespace WeltaFen
                     };
                 }
 
-                EvtavelDailyDataService.DailyData config = EvtavelDailyDataService.Get(tier);
+                DailyRewardData synced = tier == EvtavelUiRewardTier.Premium ? _dailyRewardData_PREMIUM : tier == EvtavelUiRewardTier.Epic ? _dailyRewardData_EPIC : tier == EvtavelUiRewardTier.Legendary ? _dailyRewardData_LEGENDARY : _dailyRewardData;
                 int currentTaken = _currentTakenReward;
                 bool available = false;
                 int remainingTime = 0;
@@ -301,9 +301,9 @@ namespace WeltaFen
                     lockedMessage = "Legendary rewards are not available for this account.";
                 }
 
-                List<string> rewardEntries = config?.Rewards == null
+                List<string> rewardEntries = synced?.Rewards == null
                     ? new List<string>()
-                    : config.Rewards.Take(28).Select(r => r == null ? "" : r.ToCsv()).ToList();
+                    : synced.Rewards.Take(28).Select(r => r ?? "").ToList();
 
                 while (rewardEntries.Count < 28) rewardEntries.Add("");
                 LogAccessRolesOnce();

@@ -10,36 +10,27 @@ public class NetworkTests
     [Fact]
     public void JoinSyncSendsKitsShopTokensAndRewardsThatTheClientReads()
     {
-        var packages = new Dictionary<string, ZPackage>();
-        string root;
-        using (var first = Play.Server())
-        {
-            root = first.Root;
-            File.WriteAllText(first.Config("KitsData.cfg"), "[Starter:ALL:600]\nWood,5\n");
-        }
-        using (var server = Play.Server(root))
-        {
-            var socket = new MemorySocket(Play.SteamId);
-            ZNet.instance.Join(socket, "Ragnar");
-            foreach (string method in new[] { "WeltaFen Kits", "Evtavel_Shop Accept", "WeltaFen Accept" })
-                packages[method] = Play.Last(socket, method).ReadPackage();
-            Assert.Equal(0, Play.Last(socket, "Evtavel_Shop Tokens").ReadInt());
-            Assert.Contains("\"" + Play.SteamId + "\": 0", File.ReadAllText(server.Config("PlayerTokens.json")));
+        var packages = Play.JoinPackages(setup: server => File.WriteAllText(server.Config("KitsData.cfg"), "[Starter:ALL:600]\nWood,5\n"));
+        Assert.Equal(new[] { "WeltaFen Kits", "Evtavel_Shop Accept", "Evtavel_Shop Tokens", "WeltaFen Accept" }.OrderBy(x => x), packages.Keys.OrderBy(x => x));
+        Assert.Equal(0, packages["Evtavel_Shop Tokens"]);
+        ZPackage rewards = new ZPackage(((ZPackage)packages["WeltaFen Accept"]).GetArray());
+        rewards.Decompress();
+        rewards.ReadString();
+        Assert.Equal(28, fastJSON.JSON.ToObject<WeltaFen.DailyRewardData>(rewards.ReadString()).Rewards.Count);
 
-            ZPackage rewards = new ZPackage(packages["WeltaFen Accept"].GetArray());
-            rewards.Decompress();
-            rewards.ReadString();
-            Assert.Equal(28, fastJSON.JSON.ToObject<WeltaFen.DailyRewardData>(rewards.ReadString()).Rewards.Count);
-        }
-
-        using var client = Play.Client();
-        var toServer = new MemorySocket("0");
-        ZNet.instance.Connect(toServer);
-        foreach (var sent in packages) toServer.Invoke(sent.Key, sent.Value);
-        toServer.Invoke("Evtavel_Shop Tokens", 40);
+        packages["Evtavel_Shop Tokens"] = 40;
+        using var client = Play.Joined(packages);
         Assert.Contains("Starter", client.Chat("/kits"));
         client.Run("key F9");
         Assert.Contains("Server Tokens: 40", client.Run("show"));
+    }
+
+    [Fact]
+    public void JoiningAddsANewPlayerWithNoTokens()
+    {
+        using var server = Play.Server();
+        ZNet.instance.Join(new MemorySocket(Play.SteamId), "Ragnar");
+        Assert.Contains("\"" + Play.SteamId + "\": 0", File.ReadAllText(server.Config("PlayerTokens.json")));
     }
 
     [Fact]

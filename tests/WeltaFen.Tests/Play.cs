@@ -1,4 +1,6 @@
 using System;
+using System.Collections;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -20,14 +22,83 @@ public sealed class Play : IDisposable
     public readonly string Root;
     public readonly Game Game;
 
-    private Play(bool server, string steamId, string root)
+    private Play(bool server, string steamId, string root, bool spawn = true)
     {
         Root = root ?? Path.Combine(Path.GetTempPath(), "weltafen-tests", Guid.NewGuid().ToString("N"));
-        // A new game process starts with these unset; here one process plays many games.
-        typeof(LogsModule).GetField("logFile", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
-        typeof(ExternalAssetSystem).GetField("initialized", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
+        FreshProcess();
         Game = server ? Game.StartServer(Root) : Game.StartClient(Root, steamId);
-        if (!server) Game.Spawn("Ragnar");
+        if (!server && spawn) Game.Spawn("Ragnar");
+        Game.Frames();
+    }
+
+    /// <summary>
+    /// A game process starts with these statics unset; here one process plays many games.
+    /// </summary>
+    private static void FreshProcess()
+    {
+        Reset(typeof(LogsModule), "logFile", null);
+        Reset(typeof(ExternalAssetSystem), "initialized", false);
+        foreach (string flag in new[] { "requestRegistered", "grantRegistered", "ackRegistered", "resultRegistered" })
+            Reset(typeof(RedeemSystem), flag, false);
+        ((IDictionary)typeof(EvtavelDailyDataService).GetField("cache", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Clear();
+        foreach (string tier in new[] { "", "_PREMIUM", "_EPIC", "_LEGENDARY" })
+        {
+            Reset(typeof(WeltaFen), "_currentRewardID" + tier, "NONE");
+            Reset(typeof(WeltaFen), "_currentRewardTime" + tier, -99999999);
+            Reset(typeof(WeltaFen), "_currentTakenReward" + tier, 0);
+            Reset(typeof(WeltaFen), "_dailyRewardData" + tier, new WeltaFen.DailyRewardData());
+        }
+        Reset(typeof(WeltaFen), "_tokenSyncReceived", false);
+        Reset(typeof(WeltaFen), "MyTokens", 0);
+        Reset(typeof(WeltaFen), "_adminUsers", new List<string>());
+        Reset(typeof(WeltaFen), "_premiumUsers", new List<string>());
+    }
+
+    private static void Reset(Type type, string field, object value) =>
+        type.GetField(field, BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, value);
+
+    /// <summary>
+    /// What a server sends a player who joins it: each call's argument by method. The setup
+    /// runs on the server's config folder first.
+    /// </summary>
+    public static Dictionary<string, object> JoinPackages(string steamId = SteamId, Action<Play> setup = null)
+    {
+        string root;
+        using (var first = Server())
+        {
+            root = first.Root;
+            setup?.Invoke(first);
+        }
+        using var server = Server(root);
+        var socket = new MemorySocket(steamId);
+        ZNet.instance.Join(socket, "Ragnar");
+        var sent = new Dictionary<string, object>();
+        foreach (ZPackage message in socket.Outbox.Select(m => new ZPackage(m.GetArray())))
+        {
+            string method = message.ReadString();
+            ZPackage args = message.ReadPackage();
+            sent[method] = method == "Evtavel_Shop Tokens" ? args.ReadInt() : args.ReadPackage();
+        }
+        return sent;
+    }
+
+    /// <summary>A client that has joined a server which sent it these packages.</summary>
+    public static Play Joined(Dictionary<string, object> packages, string steamId = SteamId)
+    {
+        var client = new Play(false, steamId, null, false) { ToServer = new MemorySocket("0") };
+        ZNet.instance.Connect(client.ToServer);
+        client.Receive(packages);
+        client.Game.Spawn("Ragnar");
+        client.Game.Frames();
+        return client;
+    }
+
+    public MemorySocket ToServer;
+
+    public void Receive(Dictionary<string, object> packages)
+    {
+        foreach (var sent in packages)
+            ToServer.Invoke(sent.Key, sent.Value is ZPackage pkg ? new ZPackage(pkg.GetArray()) : sent.Value);
         Game.Frames();
     }
 
@@ -71,6 +142,13 @@ public sealed class Play : IDisposable
 
     public void Dispose()
     {
+        // The game process would end here, and its file watcher with it.
+        var watcher = (FileSystemWatcher)typeof(WeltaFen).GetField("fsw", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+        if (Game.IsServer && watcher != null)
+        {
+            watcher.Dispose();
+            System.Threading.Thread.Sleep(100);
+        }
         Game.Stop();
         new Harmony("WeltaFen").UnpatchAll("WeltaFen");
     }
