@@ -375,7 +375,7 @@ public class TcpSocket : ISocket
                 stream.Write(data, 0, data.Length);
             }
         }
-        catch (IOException) { connected = false; }
+        catch (Exception e) when (e is IOException || e is ObjectDisposedException) { connected = false; }
     }
 
     internal static TcpSocket Connect(string host, int port, string steamId, string playerName)

@@ -47,12 +47,16 @@ new Thread(() =>
     while ((line = Console.ReadLine()) != null) lines.Add(line);
 }) { IsBackground = true }.Start();
 
+// One command at a time, a few frames apart, so that answers from the other game are in
+// before the next command runs.
+int pause = 0;
 while (true)
 {
-    while (lines.TryTake(out string line))
+    if (pause-- <= 0 && lines.TryTake(out string line))
     {
         if (!game.Run(line, Console.Out)) return 0;
         Console.Out.Flush();
+        pause = 4;
     }
     game.Frames();
     Thread.Sleep(50);

@@ -501,6 +501,7 @@ namespace WeltaFen
                     ZPackage failResponce = new ZPackage();
                     failResponce.Write(false);
                     failResponce.Write("You already bought this item");
+                    failResponce.Compress(CompressionLevel.Optimal);
                     ZRoutedRpc.instance.InvokeRoutedRPC(sender, "Evtavel_Shop ResponceBuy", failResponce);
                     return;
                 }

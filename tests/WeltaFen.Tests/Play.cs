@@ -52,6 +52,8 @@ public sealed class Play : IDisposable
         Reset(typeof(WeltaFen), "MyTokens", 0);
         Reset(typeof(WeltaFen), "_adminUsers", new List<string>());
         Reset(typeof(WeltaFen), "_premiumUsers", new List<string>());
+        Reset(typeof(WeltaFen), "_playerTokens", new Dictionary<string, int>());
+        Reset(typeof(WeltaFen), "_oneTimePurchases", new Dictionary<string, List<string>>());
     }
 
     private static void Reset(Type type, string field, object value) =>
@@ -114,15 +116,27 @@ public sealed class Play : IDisposable
         return output.ToString();
     }
 
-    /// <summary>Sends a chat line and returns what the chat printed meanwhile.</summary>
-    public string Chat(string line)
+    /// <summary>Sends a chat line and returns what the game printed meanwhile.</summary>
+    public string Chat(string line) => Printed(() => Run("chat " + line));
+
+    /// <summary>What the game prints while the action runs.</summary>
+    public static string Printed(Action action)
     {
         var output = new StringWriter();
         TextWriter console = Console.Out;
         Console.SetOut(output);
-        try { Run("chat " + line); }
+        try { action(); }
         finally { Console.SetOut(console); }
         return output.ToString();
+    }
+
+    /// <summary>A server with a player who has joined through the returned socket.</summary>
+    public static (Play Server, MemorySocket Player) ServerWithPlayer(string steamId = SteamId)
+    {
+        var server = Server();
+        var socket = new MemorySocket(steamId);
+        ZNet.instance.Join(socket, "Ragnar");
+        return (server, socket);
     }
 
     /// <summary>Plays frames, in real time, until the condition holds.</summary>
