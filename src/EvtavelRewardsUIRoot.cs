@@ -279,7 +279,7 @@ using System; using System.Collections.Generic; using System.IO; using System.Li
  /// Keys are case-insensitive. A line is split at its first '=', so values may contain '='. A
  /// repeated key keeps its last value.
  /// </summary>
- static Dictionary<string,string> ReadWebhookCfg(){var d=new Dictionary<string,string>(StringComparer.OrdinalIgnoreCase);try{if(File.Exists(EvtavelPaths.WebhookSettingsPath))foreach(string raw in File.ReadAllLines(EvtavelPaths.WebhookSettingsPath)){string line=(raw??"").Trim();if(line.Length>0&&!line.StartsWith("#")&&line.Contains("=")){int i=line.IndexOf('=');d[line.Substring(0,i).Trim()]=line.Substring(i+1).Trim();}}}catch(Exception e){LogsModule.Log("[Rewards UI ERROR] Webhook cfg read: "+e.Message);}return d;}
+ internal static Dictionary<string,string> ReadWebhookCfg(){var d=new Dictionary<string,string>(StringComparer.OrdinalIgnoreCase);try{if(File.Exists(EvtavelPaths.WebhookSettingsPath))foreach(string raw in File.ReadAllLines(EvtavelPaths.WebhookSettingsPath)){string line=(raw??"").Trim();if(line.Length>0&&!line.StartsWith("#")&&line.Contains("=")){int i=line.IndexOf('=');d[line.Substring(0,i).Trim()]=line.Substring(i+1).Trim();}}}catch(Exception e){LogsModule.Log("[Rewards UI ERROR] Webhook cfg read: "+e.Message);}return d;}
  /// <summary>
  /// The file is rewritten from the merged settings. Existing notify flags are kept, and missing
  /// ones get default values.
@@ -370,7 +370,7 @@ using System; using System.Collections.Generic; using System.IO; using System.Li
  /// <summary>
  /// Only replaces the background when an external background exists for this page key.
  /// </summary>
- static void ApplyBackground(EvtavelUiPageId p){try{Image bg=mainWindow!=null?mainWindow.transform.Find("Background")?.GetComponent<Image>():null;if(bg!=null){Sprite s=ExternalAssetSystem.GetBackground(IconKey(p),null);if(s!=null)bg.sprite=s;bg.preserveAspect=false;}}catch(Exception e){LogsModule.Log("[Rewards UI ERROR] Page="+p+" Section=Background Reason="+e.Message);}}
+ static void ApplyBackground(EvtavelUiPageId p){try{Image bg=mainWindow!=null?mainWindow.transform.Find("RewardsBackground")?.GetComponent<Image>():null;if(bg!=null){Sprite s=ExternalAssetSystem.GetBackground(IconKey(p),null);if(s!=null)bg.sprite=s;bg.preserveAspect=false;}}catch(Exception e){LogsModule.Log("[Rewards UI ERROR] Page="+p+" Section=Background Reason="+e.Message);}}
  static Sprite FallbackSprite(Color c){Texture2D t=new Texture2D(2,2,TextureFormat.RGBA32,false);t.SetPixels(new[]{c,c,c,c});t.Apply();return Sprite.Create(t,new Rect(0,0,2,2),new Vector2(.5f,.5f));}
  /// <summary>
  /// Draws a three-node gold graph on 64x64 pixels. Line points outside the image are clipped.

@@ -226,15 +226,18 @@ public sealed class Game
 
     private void Click(string rest, TextWriter output)
     {
+        // A label may end in a number itself ("Day 3"); a trailing N counts only when it does not.
         Match match = Regex.Match(rest, @"^(.*?)(?:\s+(\d+))?$");
-        string label = match.Groups[1].Value.Trim();
-        int n = match.Groups[2].Success ? int.Parse(match.Groups[2].Value) : 1;
-        List<Button> buttons = Tree(Window()).Select(g => g.GetComponent<Button>())
-            .Where(b => b != null && b.interactable && (b.gameObject.name == label || Label(b.gameObject) == label)).ToList();
+        string label = Buttons(rest).Count > 0 ? rest : match.Groups[1].Value.Trim();
+        int n = label != rest && match.Groups[2].Success ? int.Parse(match.Groups[2].Value) : 1;
+        List<Button> buttons = Buttons(label);
         if (buttons.Count < n) { output.WriteLine("No button " + label + (n > 1 ? " " + n : "")); return; }
         buttons[n - 1].Press();
         Frames(2);
     }
+
+    private static List<Button> Buttons(string label) => Tree(Window()).Select(g => g.GetComponent<Button>())
+        .Where(b => b != null && b.interactable && (b.gameObject.name == label || Label(b.gameObject) == label)).ToList();
 
     private void Type(string rest, TextWriter output)
     {

@@ -2,6 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net.Http;
+using System.Text;
+using System.Threading.Tasks;
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -45,9 +48,59 @@ internal static class AdminSuite
         }) + Environment.NewLine);
     }
 
+    private static readonly HttpClient Http = new HttpClient { Timeout = TimeSpan.FromSeconds(10) };
+
+    private static readonly Dictionary<string, string> EventFlags = new Dictionary<string, string>
+    {
+        { "Daily Claim", "NotifyDailyClaim" },
+        { "Premium Claim", "NotifyPremiumClaim" },
+        { "Epic Claim", "NotifyEpicClaim" },
+        { "Legendary Claim", "NotifyLegendaryClaim" },
+        { "Kit Pack Purchase", "NotifyKitPurchase" },
+        { "Redeem Success", "NotifyRedeem" },
+        { "Redeem Failure", "NotifyRedeemFailure" }
+    };
+
+    /// <summary>
+    /// Posts {"content": ...} to the webhook URL of Webhook.cfg when the webhook is on and the
+    /// event's flag is not off (Redeem Failure is off unless set true). It sends off the main
+    /// thread; a failure is logged and never stops the reward.
+    /// </summary>
     internal static void NotifyWebhook(string title, string message)
     {
-        LogsModule.Log("[Webhook] " + title + ": " + message);
+        try
+        {
+            Dictionary<string, string> cfg = EvtavelRewardsUIRoot.ReadWebhookCfg();
+            string url = cfg.GetValueOrDefault("WebhookUrl", "").Trim();
+            string flag = EventFlags.GetValueOrDefault(title, "");
+            string wanted = cfg.GetValueOrDefault(flag, "").Trim().ToLowerInvariant();
+            if (!cfg.GetValueOrDefault("EnableWebhook", "").Equals("true", StringComparison.OrdinalIgnoreCase) || url.Length == 0 ||
+                (flag == "NotifyRedeemFailure" ? wanted != "true" : wanted == "false"))
+            {
+                return;
+            }
+
+            string content = "**" + cfg.GetValueOrDefault("ServerName", "Evtavel") + "** | " + title + Environment.NewLine + message;
+            string body = fastJSON.JSON.ToJSON(new Dictionary<string, string> { { "content", content } });
+            Task.Run(async () =>
+            {
+                try
+                {
+                    using (HttpResponseMessage response = await Http.PostAsync(url, new StringContent(body, Encoding.UTF8, "application/json")))
+                    {
+                        if (!response.IsSuccessStatusCode) LogsModule.Log("[Webhook] " + title + " was refused: " + (int)response.StatusCode);
+                    }
+                }
+                catch (Exception e)
+                {
+                    LogsModule.Log("[Webhook] " + title + " could not be sent: " + e.Message);
+                }
+            });
+        }
+        catch (Exception e)
+        {
+            LogsModule.Log("[Webhook] " + title + " skipped: " + e.Message);
+        }
     }
 
     internal static List<PlayerRewardPackView> GetRewardPackViews()

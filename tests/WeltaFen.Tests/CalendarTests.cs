@@ -12,7 +12,7 @@ public class CalendarTests
     public void ClaimGivesTheItemAndMarksTheDay()
     {
         using var client = Play.Joined(Play.JoinPackages(setup: s => File.WriteAllText(s.Config("Editable/DailyRewardsData.cfg"),
-            "Daily,86400\nStone,7\n" + string.Concat(Enumerable.Repeat("Wood,1\n", 27)))));
+            "Daily,86400\nStone,7\nWood,1\nWood,lots\n" + string.Concat(Enumerable.Repeat("Wood,1\n", 25)))));
         client.Run("key F9");
         Assert.Contains("[Claim]", Day(client.Run("show"), 1));
         client.Run("click Claim");
@@ -21,6 +21,7 @@ public class CalendarTests
         Assert.Contains("Stone x7", client.Run("inv"));
         Assert.Contains("[CLAIMED] (off)", Day(window, 1));
         Assert.Contains("01D 00S", Day(window, 2));
+        Assert.Contains("Invalid config", Day(window, 3));
         Assert.Equal("1", client.Game.Player.m_customData["Evtavel_SR_LastRewardsTaken"]);
         Assert.Equal("Daily", client.Game.Player.m_customData["Evtavel_SR_LastRewardsID"]);
         Assert.Contains("took reward 1 (Stone x7)", client.ToServer.Calls("UL ServerRewards Log").Single().ReadString());

@@ -38,6 +38,7 @@ public sealed class Play : IDisposable
     {
         Reset(typeof(LogsModule), "logFile", null);
         Reset(typeof(ExternalAssetSystem), "initialized", false);
+        typeof(ExternalAssetSystem).GetMethod("ClearCaches", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
         foreach (string flag in new[] { "requestRegistered", "grantRegistered", "ackRegistered", "resultRegistered" })
             Reset(typeof(RedeemSystem), flag, false);
         ((IDictionary)typeof(EvtavelDailyDataService).GetField("cache", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Clear();
