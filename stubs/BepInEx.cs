@@ -96,8 +96,6 @@ namespace BepInEx.Logging
     {
         private readonly string source;
         public ManualLogSource(string source) { this.source = source; }
-        public void LogInfo(object data) => Write("Info", data);
-        public void LogWarning(object data) => Write("Warning", data);
         public void LogError(object data) => Write("Error", data);
         private void Write(string level, object data) => Console.WriteLine("[" + level + ": " + source + "] " + data);
     }

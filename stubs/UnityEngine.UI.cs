@@ -13,7 +13,6 @@ namespace UnityEngine.Events
     {
         private readonly List<UnityAction> listeners = new List<UnityAction>();
         public void AddListener(UnityAction call) => listeners.Add(call);
-        public void RemoveListener(UnityAction call) => listeners.Remove(call);
         public void RemoveAllListeners() => listeners.Clear();
         public void Invoke() { foreach (UnityAction call in listeners.ToArray()) call(); }
     }
@@ -67,7 +66,7 @@ namespace UnityEngine.UI
 
     public struct ColorBlock
     {
-        public Color normalColor, highlightedColor, pressedColor, selectedColor, disabledColor;
+        public Color normalColor, highlightedColor, pressedColor, selectedColor;
         public float colorMultiplier;
     }
 
@@ -133,7 +132,6 @@ namespace UnityEngine.UI
 
     public class LayoutElement : UIBehaviour
     {
-        public float minWidth { get; set; } = -1;
         public float minHeight { get; set; } = -1;
         public float preferredWidth { get; set; } = -1;
         public float preferredHeight { get; set; } = -1;

@@ -74,8 +74,6 @@ namespace UnityEngine
 
         internal static GameObject[] Roots() => All.Where(g => g.transform.parent == null).ToArray();
 
-        public GameObject() : this("New Game Object") { }
-
         public GameObject(string name, params Type[] components)
         {
             this.name = name;
@@ -276,7 +274,6 @@ namespace UnityEngine
             copy.awoken = copy.started = false;
             return copy;
         }
-        public void StopAllCoroutines() => FrameLoop.Stop(this);
         public static void print(object message) => Debug.Log(message);
     }
 
@@ -374,8 +371,6 @@ namespace UnityEngine
             return coroutine;
         }
 
-        internal static void Stop(MonoBehaviour owner) => Coroutines.RemoveAll(c => c.Owner == owner);
-
         private static void Step(Coroutine coroutine)
         {
             bool more;
@@ -468,7 +463,6 @@ namespace UnityEngine
     public static class Debug
     {
         public static void Log(object message) => Console.WriteLine(message);
-        public static void LogWarning(object message) => Console.WriteLine(message);
         public static void LogError(object message) => Console.WriteLine(message);
     }
 
@@ -523,14 +517,13 @@ namespace UnityEngine
         public float r, g, b, a;
         public Color(float r, float g, float b, float a = 1f) { this.r = r; this.g = g; this.b = b; this.a = a; }
         public static Color white => new Color(1, 1, 1);
-        public static Color black => new Color(0, 0, 0);
         public static Color red => new Color(1, 0, 0);
         public static Color green => new Color(0, 1, 0);
         public static Color yellow => new Color(1, .92f, .016f);
         public static Color clear => new Color(0, 0, 0, 0);
     }
 
-    public enum TextureFormat { RGBA32, ARGB32, RGB24 }
+    public enum TextureFormat { RGBA32 }
 
     public sealed class Texture2D : Object
     {
@@ -560,12 +553,11 @@ namespace UnityEngine
     public sealed class Sprite : Object
     {
         public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => Create(texture, rect, pivot, 100f);
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) =>
-            new Sprite { texture = texture, rect = rect, name = texture?.name ?? "" };
+            new Sprite { texture = texture, name = texture?.name ?? "" };
     }
 
     public sealed class Font : Object

@@ -42,8 +42,6 @@ public class ZPackage
     }
 
     public byte[] GetArray() => stream.ToArray();
-    public int Size() => (int)stream.Length;
-    public int GetPos() => (int)stream.Position;
     public void SetPos(int pos) => stream.Position = pos;
 
     public void Write(int data) => writer.Write(data);
@@ -184,7 +182,6 @@ public class ZNet : MonoBehaviour
     /// <summary>A dedicated server is the game that runs without a graphics device.</summary>
     public bool IsServer() => SystemInfo.graphicsDeviceType == UnityEngine.Rendering.GraphicsDeviceType.Null;
 
-    public long GetUID() => m_uid;
     public ZNetPeer GetServerPeer() => serverPeer;
     public List<ZNetPeer> GetPeers() => new List<ZNetPeer>(m_peers);
     public ZNetPeer GetPeer(long uid) => m_peers.FirstOrDefault(p => p.m_uid == uid);
@@ -265,15 +262,25 @@ public class ZRoutedRpc
 
     public void InvokeRoutedRPC(long targetPeerID, string methodName, params object[] parameters)
     {
+        ZPackage message = Message(methodName, parameters);
+        if (targetPeerID == m_id || targetPeerID == Everybody)
+        {
+            message.ReadString();
+            Handle(m_id, methodName, message.ReadPackage());
+        }
+        foreach (ZNetPeer peer in ZNet.instance?.GetPeers() ?? new List<ZNetPeer>())
+            if (targetPeerID == peer.m_uid || targetPeerID == Everybody) peer.m_socket.Send(new ZPackage(message.GetArray()));
+    }
+
+    /// <summary>A call as it travels: the method's name, then its arguments in a package.</summary>
+    internal static ZPackage Message(string methodName, object[] parameters)
+    {
         var message = new ZPackage();
         message.Write(methodName);
         var args = new ZPackage();
         foreach (object parameter in parameters) args.WriteObject(parameter);
         message.Write(args);
-
-        if (targetPeerID == m_id || targetPeerID == Everybody) Handle(m_id, methodName, new ZPackage(args.GetArray()));
-        foreach (ZNetPeer peer in ZNet.instance?.GetPeers() ?? new List<ZNetPeer>())
-            if (targetPeerID == peer.m_uid || targetPeerID == Everybody) peer.m_socket.Send(new ZPackage(message.GetArray()));
+        return new ZPackage(message.GetArray());
     }
 
     /// <summary>A message that came in from a peer; runs on the main thread.</summary>
@@ -330,15 +337,8 @@ public class MemorySocket : ISocket
     }
 
     /// <summary>Delivers a call from the other game to this one.</summary>
-    public void Invoke(string methodName, params object[] parameters)
-    {
-        var message = new ZPackage();
-        message.Write(methodName);
-        var args = new ZPackage();
-        foreach (object parameter in parameters) args.WriteObject(parameter);
-        message.Write(args);
-        ZRoutedRpc.instance.Receive(peer, new ZPackage(message.GetArray()));
-    }
+    public void Invoke(string methodName, params object[] parameters) =>
+        ZRoutedRpc.instance.Receive(peer, ZRoutedRpc.Message(methodName, parameters));
 }
 
 /// <summary>
