@@ -28,17 +28,16 @@ public class NetworkTests
     [Fact]
     public void JoiningAddsANewPlayerWithNoTokens()
     {
-        using var server = Play.Server();
-        ZNet.instance.Join(new MemorySocket(Play.SteamId), "Ragnar");
-        Assert.Contains("\"" + Play.SteamId + "\": 0", File.ReadAllText(server.Config("PlayerTokens.json")));
+        var (server, _) = Play.ServerWithPlayer();
+        using (server)
+            Assert.Contains("\"" + Play.SteamId + "\": 0", File.ReadAllText(server.Config("PlayerTokens.json")));
     }
 
     [Fact]
     public void TokensFromTheAdminFileReachTheJoinedPlayer()
     {
-        using var server = Play.Server();
-        var socket = new MemorySocket(Play.SteamId);
-        ZNet.instance.Join(socket, "Ragnar");
+        var (server, socket) = Play.ServerWithPlayer();
+        using var _ = server;
         File.WriteAllText(server.Config("AddTokensToPlayer.txt"), Play.SteamId + " 50");
         server.WaitFor(() => socket.Calls("Evtavel_Shop Tokens").Count == 2);
         Assert.Equal(50, Play.Last(socket, "Evtavel_Shop Tokens").ReadInt());
@@ -49,9 +48,8 @@ public class NetworkTests
     [Fact]
     public void ChangedConfigFilesReachEveryJoinedClient()
     {
-        using var server = Play.Server();
-        var socket = new MemorySocket(Play.SteamId);
-        ZNet.instance.Join(socket, "Ragnar");
+        var (server, socket) = Play.ServerWithPlayer();
+        using var _ = server;
         File.WriteAllText(server.Config("KitsData.cfg"), "[Hunter:ALL:60]\nFlint,3\n");
         File.WriteAllText(server.Config("ShopData.cfg"), "[Bundle=5=#ffffff=false]\nAmber,2\n");
         File.WriteAllText(server.Config("Editable/DailyRewardsData.cfg"), "Winter,86400\n" + string.Concat(Enumerable.Repeat("Stone,2\n", 28)));
@@ -76,9 +74,8 @@ public class NetworkTests
             LogsModule.SendLogsToSS("Ragnar opened the chest");
             lines.AddRange(toServer.Calls("UL ServerRewards Log"));
         }
-        using var server = Play.Server();
-        var socket = new MemorySocket(Play.SteamId);
-        ZNet.instance.Join(socket, "Ragnar");
+        var (server, socket) = Play.ServerWithPlayer();
+        using var _ = server;
         socket.Invoke("UL ServerRewards Log", lines.Single().ReadString());
         Assert.Contains("Ragnar opened the chest", File.ReadAllText(server.Config("Logs/ServerRewards.log")));
     }
