@@ -577,7 +577,7 @@ namespace UnityEngine
         public static T[] FindObjectsOfTypeAll<T>() => new T[0];
 
         public static T GetBuiltinResource<T>(string path) where T : Object =>
-            typeof(T) == typeof(Font) ? (T)(Object)new Font(Path.GetFileNameWithoutExtension(path)) : null;
+            typeof(T) == typeof(Font) ? (T)(Object)new Font(path) : null;
     }
 
     public sealed class AssetBundle : Object
