@@ -1,5 +1,5 @@
 // Stand-in for Unity's UI toolkit (UnityEngine.UI, UnityEngine.Events, UnityEngine.EventSystems).
-// The components hold their fields; buttons, input fields and toggles raise their events. Nothing
+// The components hold their fields; buttons and input fields raise their events. Nothing
 // is drawn and no layout is computed.
 using System;
 using System.Collections.Generic;
@@ -21,7 +21,6 @@ namespace UnityEngine.Events
     {
         private readonly List<UnityAction<T0>> listeners = new List<UnityAction<T0>>();
         public void AddListener(UnityAction<T0> call) => listeners.Add(call);
-        public void RemoveAllListeners() => listeners.Clear();
         public void Invoke(T0 arg0) { foreach (UnityAction<T0> call in listeners.ToArray()) call(arg0); }
     }
 }
@@ -113,21 +112,8 @@ namespace UnityEngine.UI
 
     public class Toggle : Selectable
     {
-        public class ToggleEvent : UnityEvent<bool> { }
-        private bool on;
-        public ToggleEvent onValueChanged { get; set; } = new ToggleEvent();
+        public bool isOn { get; set; }
         public Graphic graphic { get; set; }
-
-        public bool isOn
-        {
-            get => on;
-            set
-            {
-                if (on == value) return;
-                on = value;
-                onValueChanged.Invoke(value);
-            }
-        }
     }
 
     public class LayoutElement : UIBehaviour
@@ -166,7 +152,6 @@ namespace UnityEngine.UI
     public class ContentSizeFitter : UIBehaviour
     {
         public enum FitMode { Unconstrained, MinSize, PreferredSize }
-        public FitMode horizontalFit { get; set; }
         public FitMode verticalFit { get; set; }
     }
 

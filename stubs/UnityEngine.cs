@@ -1,7 +1,7 @@
-// Stand-in for the Unity engine (UnityEngine, UnityEngine.Rendering), which cannot be had here.
-// It holds the members the plug-in calls: an object tree of GameObjects and components, the
-// MonoBehaviour life cycle with coroutines, and one call, FrameLoop.Tick, that plays a frame.
-// There is no renderer and no layout engine.
+// Stand-in for the Unity engine (UnityEngine, UnityEngine.Rendering, UnityEngine.SceneManagement),
+// which cannot be had here. It holds the members the plug-in calls: an object tree of GameObjects
+// and components, the MonoBehaviour life cycle with coroutines, and one call, FrameLoop.Tick, that
+// plays a frame. There is no renderer and no layout engine.
 using System;
 using System.Collections;
 using System.Collections.Concurrent;
@@ -35,7 +35,6 @@ namespace UnityEngine
         public static bool operator !=(Object a, Object b) => !(a == b);
         public override bool Equals(object other) => other is Object o ? this == o : other == null && destroyed;
         public override int GetHashCode() => base.GetHashCode();
-        public override string ToString() => name;
 
         /// <summary>Marks the object for destruction at the end of the current frame.</summary>
         public static void Destroy(Object obj)
@@ -44,8 +43,6 @@ namespace UnityEngine
         }
 
         public static void DontDestroyOnLoad(Object obj) { }
-
-        public static T Instantiate<T>(T original) where T : Object => Instantiate(original, null);
 
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
         {
@@ -474,7 +471,6 @@ namespace UnityEngine
         public static int Min(int a, int b) => Math.Min(a, b);
         public static float Abs(float value) => Math.Abs(value);
         public static int Clamp(int value, int min, int max) => Math.Max(min, Math.Min(max, value));
-        public static float Clamp(float value, float min, float max) => Math.Max(min, Math.Min(max, value));
         public static int RoundToInt(float value) => (int)Math.Round(value, MidpointRounding.ToEven);
     }
 
@@ -493,12 +489,10 @@ namespace UnityEngine
     {
         public float x, y, z;
         public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
-        public static Vector3 zero => new Vector3(0, 0, 0);
         public static Vector3 one => new Vector3(1, 1, 1);
         public static Vector3 up => new Vector3(0, 1, 0);
         public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);
         public static Vector3 operator *(Vector3 a, float d) => new Vector3(a.x * d, a.y * d, a.z * d);
-        public static Vector3 operator *(float d, Vector3 a) => a * d;
     }
 
     public struct Quaternion

@@ -213,10 +213,8 @@ public class Menu : MonoBehaviour
 
 public class FejdStartup : MonoBehaviour
 {
-    public static FejdStartup instance;
-
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void Awake() => instance = this;
+    private void Awake() { }
 }
 
 public class InventoryGrid : MonoBehaviour
@@ -270,11 +268,7 @@ public class StoreGui : MonoBehaviour
 }
 
 /// <summary>A server-synced list of names; the plug-in only passes it to its compatibility helpers.</summary>
-public class SyncedList
-{
-    private readonly List<string> list = new List<string>();
-    public List<string> GetList() => list;
-}
+public class SyncedList { }
 
 public static class Utils
 {

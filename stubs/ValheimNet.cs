@@ -1,6 +1,7 @@
-// Stand-in for Valheim's networking (ZPackage, ZNet, ZNetPeer, ZRpc, ZRoutedRpc) and for the
-// Splatform user ids. Routed calls travel in ZPackages between peers; a peer's socket is either
-// an in-memory one (MemorySocket, for tests) or a TCP connection (TcpSocket, for the host).
+// Stand-in for Valheim's networking (ZPackage, ZNet, ZNetPeer, ZRpc, ZRoutedRpc), for the
+// Splatform user ids and for the game's chat input field (TMPro, GUIFramework). Routed calls
+// travel in ZPackages between peers; a peer's socket is either an in-memory one (MemorySocket,
+// for tests) or a TCP connection (TcpSocket, for the host).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -42,13 +43,9 @@ public class ZPackage
     }
 
     public byte[] GetArray() => stream.ToArray();
-    public void SetPos(int pos) => stream.Position = pos;
 
     public void Write(int data) => writer.Write(data);
-    public void Write(long data) => writer.Write(data);
     public void Write(bool data) => writer.Write(data);
-    public void Write(float data) => writer.Write(data);
-    public void Write(double data) => writer.Write(data);
     public void Write(string data) => writer.Write(data ?? "");
 
     public void Write(byte[] data)
@@ -60,10 +57,7 @@ public class ZPackage
     public void Write(ZPackage pkg) => Write(pkg.GetArray());
 
     public int ReadInt() => reader.ReadInt32();
-    public long ReadLong() => reader.ReadInt64();
     public bool ReadBool() => reader.ReadBoolean();
-    public float ReadSingle() => reader.ReadSingle();
-    public double ReadDouble() => reader.ReadDouble();
     public string ReadString() => reader.ReadString();
     public byte[] ReadByteArray() => reader.ReadBytes(reader.ReadInt32());
     public ZPackage ReadPackage() => new ZPackage(ReadByteArray());
@@ -73,10 +67,7 @@ public class ZPackage
         switch (value)
         {
             case int i: Write(i); break;
-            case long l: Write(l); break;
             case bool b: Write(b); break;
-            case float f: Write(f); break;
-            case double d: Write(d); break;
             case string s: Write(s); break;
             case byte[] bytes: Write(bytes); break;
             case ZPackage pkg: Write(pkg); break;
@@ -87,10 +78,7 @@ public class ZPackage
     internal object ReadObject(Type type)
     {
         if (type == typeof(int)) return ReadInt();
-        if (type == typeof(long)) return ReadLong();
         if (type == typeof(bool)) return ReadBool();
-        if (type == typeof(float)) return ReadSingle();
-        if (type == typeof(double)) return ReadDouble();
         if (type == typeof(string)) return ReadString();
         if (type == typeof(byte[])) return ReadByteArray();
         if (type == typeof(ZPackage)) return ReadPackage();
@@ -149,7 +137,6 @@ public class ZNet : MonoBehaviour
 {
     public struct PlayerInfo
     {
-        public string m_name;
         public ZDOID m_characterID;
         public CrossNetworkUserInfo m_userInfo;
     }
@@ -190,7 +177,6 @@ public class ZNet : MonoBehaviour
 
     public List<PlayerInfo> GetPlayerList() => m_peers.Where(p => p != serverPeer && p.ready).Select(p => new PlayerInfo
     {
-        m_name = p.m_playerName,
         m_characterID = p.m_characterID,
         m_userInfo = new CrossNetworkUserInfo { m_id = new PlatformUserID(Platform.Steam, p.m_socket.GetHostName()) }
     }).ToList();
@@ -471,7 +457,6 @@ namespace Splatform
 
         public bool IsValid => m_platform != Platform.None && !string.IsNullOrEmpty(m_userID);
         public bool TryParseAsUInt64(out ulong value) => ulong.TryParse(m_userID, out value);
-        public override string ToString() => m_platform + "_" + m_userID;
     }
 
     public interface IUser

@@ -59,9 +59,13 @@ public class AdminTests
         admin.Run("type SteamID64 12345");
         admin.Run("click Add User");
         Assert.False(File.Exists(admin.Config("Editable/AdminUsers.cfg")) && File.ReadAllText(admin.Config("Editable/AdminUsers.cfg")).Contains("12345"));
+        Assert.Contains("Invalid SteamID64.", admin.Run("show"));
         admin.Run("type SteamID64 76561190000000042");
         admin.Run("click Add User");
         Assert.Contains("76561190000000042", File.ReadAllText(admin.Config("Editable/AdminUsers.cfg")));
+        string page = admin.Run("show");
+        Assert.Contains("Added SteamID64.", page);
+        Assert.Contains("76561190000000042 | Admin | Configured user", page);
         File.AppendAllText(admin.Config("Editable/AdminUsers.cfg"), Owner + "\n");
         admin.Run("click Reload");
         Assert.Contains(Owner + " | Admin | Permanent owner | Permanent Owner | [Locked]", admin.Run("show"));
@@ -79,6 +83,7 @@ public class AdminTests
         admin.Run("type Webhook URL http://localhost:5000/hook");
         admin.Run("toggle Enable Discord Webhook");
         admin.Run("click Save");
+        Assert.Contains("Webhook settings saved.", admin.Run("show"));
         string cfg = File.ReadAllText(admin.Config("Editable/Webhook/Webhook.cfg"));
         Assert.Contains("WebhookUrl=http://localhost:5000/hook", cfg);
         Assert.Contains("EnableWebhook=true", cfg);
@@ -153,7 +158,9 @@ public class AdminTests
         Assert.Contains("[Daily Rewards] | (icon EvtavelTheme_icons_daily)", window);
         Assert.Contains("[Premium Rewards] | (icon Evtavel fallback premium)", window);
         admin.Run("click Webhook");
-        Assert.Contains("(icon EvtavelTheme_icons_webhook)", admin.Run("show"));
+        window = admin.Run("show");
+        Assert.Contains("(icon EvtavelTheme_icons_webhook)", window);
+        Assert.DoesNotContain("EvtavelTheme_backgrounds_daily", window);
 
         File.WriteAllText(Path.Combine(assets, "Icons", "webhook.png"), "not a picture either");
         admin.Run("click Admin");

@@ -10,7 +10,13 @@ public class NetworkTests
     [Fact]
     public void JoinSyncSendsKitsShopTokensAndRewardsThatTheClientReads()
     {
-        var packages = Play.JoinPackages(setup: server => File.WriteAllText(server.Config("KitsData.cfg"), "[Starter:ALL:600]\nWood,5\n"));
+        string tokens = null;
+        var packages = Play.JoinPackages(setup: server =>
+        {
+            File.WriteAllText(server.Config("KitsData.cfg"), "[Starter:ALL:600]\nWood,5\n");
+            tokens = server.Config("PlayerTokens.json");
+        });
+        Assert.Contains("\"" + Play.SteamId + "\": 0", File.ReadAllText(tokens));
         Assert.Equal(new[] { "WeltaFen Kits", "Evtavel_Shop Accept", "Evtavel_Shop Tokens", "WeltaFen Accept" }.OrderBy(x => x), packages.Keys.OrderBy(x => x));
         Assert.Equal(0, packages["Evtavel_Shop Tokens"]);
         ZPackage rewards = new ZPackage(((ZPackage)packages["WeltaFen Accept"]).GetArray());
@@ -23,14 +29,6 @@ public class NetworkTests
         Assert.Contains("Starter", client.Chat("/kits"));
         client.Run("key F9");
         Assert.Contains("Server Tokens: 40", client.Run("show"));
-    }
-
-    [Fact]
-    public void JoiningAddsANewPlayerWithNoTokens()
-    {
-        var (server, _) = Play.ServerWithPlayer();
-        using (server)
-            Assert.Contains("\"" + Play.SteamId + "\": 0", File.ReadAllText(server.Config("PlayerTokens.json")));
     }
 
     [Fact]

@@ -55,6 +55,10 @@ public sealed class Play : IDisposable
         Reset(typeof(WeltaFen), "_premiumUsers", new List<string>());
         Reset(typeof(WeltaFen), "_playerTokens", new Dictionary<string, int>());
         Reset(typeof(WeltaFen), "_oneTimePurchases", new Dictionary<string, List<string>>());
+        Reset(typeof(EvtavelRewardsUIRoot), "adminPage", "Daily Rewards");
+        Reset(typeof(EvtavelRewardsUIRoot), "adminTier", EvtavelUiRewardTier.Daily);
+        Reset(typeof(EvtavelRewardsUIRoot), "adminDay", 1);
+        Reset(typeof(EvtavelRewardsUIRoot), "adminAccessRole", "Admin");
     }
 
     private static void Reset(Type type, string field, object value) =>
