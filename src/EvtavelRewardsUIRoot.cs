@@ -309,9 +309,9 @@ using System; using System.Collections.Generic; using System.IO; using System.Li
  /// </summary>
  static void ClearContent(){if(content==null)return;for(int i=content.childCount-1;i>=0;i--)UnityEngine.Object.Destroy(content.GetChild(i).gameObject);content.sizeDelta=Vector2.zero;}
  static void SetTitle(string s){if(titleText!=null)titleText.text=s;}
-/// <summary>
-/// Redraws the Admin page, then shows the message, which the redraw would otherwise wipe.
-/// </summary>
+ /// <summary>
+ /// Redraws the Admin page, then shows the message, which the redraw would otherwise wipe.
+ /// </summary>
  static void AdminStatus(string s,EvtavelUiStatusType type){NavigateTo(EvtavelUiPageId.Admin);SetStatus(s,type);}
  static void SetStatus(string s,EvtavelUiStatusType type){if(statusText==null)return;statusText.text=s??"";statusText.color=type==EvtavelUiStatusType.Error?Color.red:type==EvtavelUiStatusType.Warning?Color.yellow:type==EvtavelUiStatusType.Success?Color.green:new Color(.9f,.82f,.65f,1);}
  static string Title(EvtavelUiPageId p){switch(p){case EvtavelUiPageId.Daily:return"Daily Rewards";case EvtavelUiPageId.Premium:return"Premium Rewards";case EvtavelUiPageId.Epic:return"Epic Rewards";case EvtavelUiPageId.Legendary:return"Legendary Rewards";case EvtavelUiPageId.KitPacks:return"Kit Packs";case EvtavelUiPageId.AutoBonuses:return"Auto Bonuses";default:return p.ToString();}}
