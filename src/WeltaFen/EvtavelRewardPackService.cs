@@ -140,11 +140,11 @@ namespace WeltaFen
                 if (string.IsNullOrWhiteSpace(p.RuneIcon)) p.RuneIcon = p.Icon;
                 if (string.IsNullOrWhiteSpace(p.Icon)) p.Icon = p.RuneIcon;
                 // Only fills a blank PurchaseType; the next lines recompute it from IsOneTime
-                // anyway, so a written "OneTime" also counts.
+                // anyway, so a written "OneTime" also counts. A SPECIAL purchase type is kept.
                 if (string.IsNullOrWhiteSpace(p.PurchaseType)) p.PurchaseType = (p.OneTime || p.OneTimeOnly || p.Limit == 1) ? "OneTime" : "Repeatable";
                 p.OneTime = IsOneTime(p);
                 p.OneTimeOnly = p.OneTime;
-                p.PurchaseType = p.OneTime ? "OneTime" : "Repeatable";
+                if (!IsSpecial(p)) p.PurchaseType = p.OneTime ? "OneTime" : "Repeatable";
                 // One-time packs are pinned to Limit 1, and because IsOneTime treats Limit == 1 as
                 // one-time, a repeatable pack can never carry a limit of exactly 1.
                 p.Limit = p.OneTime ? 1 : Math.Max(0, p.Limit);
@@ -188,7 +188,7 @@ namespace WeltaFen
                     // Icon when RuneIcon is blank.
                     lines.Add("      \"Icon\": \"" + JsonEscape(string.IsNullOrWhiteSpace(p.RuneIcon) ? p.Icon : p.RuneIcon) + "\",");
                     lines.Add("      \"RuneIcon\": \"" + JsonEscape(string.IsNullOrWhiteSpace(p.RuneIcon) ? p.Icon : p.RuneIcon) + "\",");
-                    lines.Add("      \"PurchaseType\": \"" + (IsOneTime(p) ? "OneTime" : "Repeatable") + "\",");
+                    lines.Add("      \"PurchaseType\": \"" + (IsSpecial(p) ? "SPECIAL" : IsOneTime(p) ? "OneTime" : "Repeatable") + "\",");
                     // Type is written only when set, since IsSpecial reads it.
                     if (!string.IsNullOrWhiteSpace(p.Type)) lines.Add("      \"Type\": \"" + JsonEscape(p.Type) + "\",");
                     lines.Add("      \"TokenCost\": " + CostOf(p) + ",");

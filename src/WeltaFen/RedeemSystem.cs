@@ -76,6 +76,7 @@ namespace WeltaFen
         private static bool grantRegistered;
         private static bool ackRegistered;
         private static bool resultRegistered;
+        private static ZRoutedRpc registeredRpc;
         private static InputField codeInput;
         private static Text statusText;
         private static Button redeemButton;
@@ -96,6 +97,12 @@ namespace WeltaFen
             var rpc = ZRoutedRpc.instance;
             if (rpc == null)
                 return;
+            // Each new session brings a new routed RPC instance, which needs the handlers again.
+            if (rpc != registeredRpc)
+            {
+                requestRegistered = grantRegistered = ackRegistered = resultRegistered = false;
+                registeredRpc = rpc;
+            }
 
             if (ZNet.instance != null && ZNet.instance.IsServer())
             {
@@ -278,7 +285,8 @@ namespace WeltaFen
                     return;
                 }
 
-                if (redeemCode.MaxUses > 0 && redeemCode.Used >= redeemCode.MaxUses)
+                // Redemptions still waiting for their ack count as uses.
+                if (redeemCode.MaxUses > 0 && redeemCode.Used + inFlight.Values.Count(p => string.Equals(p.Code, code, StringComparison.OrdinalIgnoreCase)) >= redeemCode.MaxUses)
                 {
                     SendResult(sender, false, "Usage limit reached.");
                     Log("Redeem failure: max uses reached for '" + code + "' by " + playerName + " (" + steamId + ")");
@@ -549,7 +557,7 @@ namespace WeltaFen
                 catch (Exception ex)
                 {
                     Log("Failed to parse redeem codes: " + ex.Message);
-                    codesData = SampleCodes();
+                    codesData = new RedeemCodesData();
                 }
                 if (codesData == null) codesData = new RedeemCodesData();
                 if (codesData.Codes == null) codesData.Codes = new List<RedeemCode>();

@@ -2,6 +2,7 @@ namespace WeltaFen
 {
     using System;
     using System.Collections.Generic;
+    using System.Globalization;
     using System.IO;
     using System.Linq;
     using System.Collections;
@@ -1341,7 +1342,7 @@ namespace WeltaFen
                         {
                             int colon = line.IndexOf(':');
                             if (colon >= 0 &&
-                                double.TryParse(line.Substring(colon + 1).Trim().Trim(',', '"', ' '), out double hoursValue) &&
+                                double.TryParse(line.Substring(colon + 1).Trim().Trim(',', '"', ' '), NumberStyles.Float, CultureInfo.InvariantCulture, out double hoursValue) &&
                                 hoursValue > 0)
                             {
                                 int seconds = Mathf.RoundToInt((float)(hoursValue * 3600.0));

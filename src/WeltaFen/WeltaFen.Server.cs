@@ -395,6 +395,9 @@ namespace WeltaFen
 
             }
 
+            // When each player last got the hourly tokens; a player's game asks once an hour of play.
+            private static readonly Dictionary<string, DateTime> _lastHourTokens = new Dictionary<string, DateTime>();
+
             private static void RPC_RequestTokens(long sender)
             {
                 ZNetPeer peer = ZNet.instance.GetPeer(sender);
@@ -402,6 +405,10 @@ namespace WeltaFen
 
                 string userID = peer.m_rpc.GetSocket().GetHostName();
                 if (userID == "0") { return; }
+
+                // A minute short of an hour, so that network delays never refuse the game's hourly request.
+                if (_lastHourTokens.TryGetValue(userID, out DateTime last) && (DateTime.UtcNow - last).TotalMinutes < 59) { return; }
+                _lastHourTokens[userID] = DateTime.UtcNow;
 
                 if (!_playerTokens.ContainsKey(userID))
                 {
@@ -595,7 +602,7 @@ namespace WeltaFen
                         }
                     }
 
-                    ZRoutedRpc.instance.InvokeRoutedRPC(peer.m_uid, "Evtavel_Shop Tokens", _playerTokens[userID]);
+                    ZRoutedRpc.instance.InvokeRoutedRPC(peer.m_uid, "Evtavel_Shop Tokens", _playerTokens.TryGetValue(userID, out int tokens) ? tokens : 0);
                 }
             }
         }

@@ -354,7 +354,7 @@ namespace WeltaFen
                 }
                 else
                 {
-                    _playerTokens.Add(userID, amount);
+                    _playerTokens.Add(userID, Mathf.Clamp(amount, 0, int.MaxValue));
                 }
 
                 LogsModule.Log($"Added {amount} tokens to {userID}. Current balance: {_playerTokens[userID]} (Admin File)");

@@ -87,6 +87,8 @@ public class AdminTests
         string cfg = File.ReadAllText(admin.Config("Editable/Webhook/Webhook.cfg"));
         Assert.Contains("WebhookUrl=http://localhost:5000/hook", cfg);
         Assert.Contains("EnableWebhook=true", cfg);
+        admin.Run("click Save");
+        Assert.Contains("WebhookUrl=http://localhost:5000/hook", File.ReadAllText(admin.Config("Editable/Webhook/Webhook.cfg")));
         admin.Run("click Webhook 2");
         Assert.Contains("Status: Enabled", admin.Run("show"));
         admin.Run("click Admin");

@@ -10,6 +10,13 @@ public class NetworkTests
     [Fact]
     public void JoinSyncSendsKitsShopTokensAndRewardsThatTheClientReads()
     {
+        using (var server = Play.Server())
+        {
+            var nobody = new MemorySocket("0");
+            ZNet.instance.Join(nobody, "Guest");
+            Assert.Equal(0, Play.Last(nobody, "Evtavel_Shop Tokens").ReadInt());
+        }
+
         string tokens = null;
         var packages = Play.JoinPackages(setup: server =>
         {

@@ -39,8 +39,6 @@ public sealed class Play : IDisposable
         Reset(typeof(LogsModule), "logFile", null);
         Reset(typeof(ExternalAssetSystem), "initialized", false);
         typeof(ExternalAssetSystem).GetMethod("ClearCaches", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
-        foreach (string flag in new[] { "requestRegistered", "grantRegistered", "ackRegistered", "resultRegistered" })
-            Reset(typeof(RedeemSystem), flag, false);
         ((IDictionary)typeof(EvtavelDailyDataService).GetField("cache", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Clear();
         foreach (string tier in new[] { "", "_PREMIUM", "_EPIC", "_LEGENDARY" })
         {
@@ -55,6 +53,7 @@ public sealed class Play : IDisposable
         Reset(typeof(WeltaFen), "_premiumUsers", new List<string>());
         Reset(typeof(WeltaFen), "_playerTokens", new Dictionary<string, int>());
         Reset(typeof(WeltaFen), "_oneTimePurchases", new Dictionary<string, List<string>>());
+        ((IDictionary)typeof(WeltaFen).GetNestedType("ZNetScene_Awake_Patch_Shop", BindingFlags.NonPublic).GetField("_lastHourTokens", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Clear();
         Reset(typeof(EvtavelRewardsUIRoot), "adminPage", "Daily Rewards");
         Reset(typeof(EvtavelRewardsUIRoot), "adminTier", EvtavelUiRewardTier.Daily);
         Reset(typeof(EvtavelRewardsUIRoot), "adminDay", 1);

@@ -59,6 +59,7 @@ public class RedeemTests
                 { ""Code"": ""VIP"", ""AllowedSteamIDs"": [ ""76561190000000009"" ], ""Rewards"": [ { ""Prefab"": ""Wood"", ""Amount"": 1 } ] },
                 { ""Code"": ""FULL"", ""MaxUses"": 1, ""Used"": 1, ""Rewards"": [ { ""Prefab"": ""Wood"", ""Amount"": 1 } ] },
                 { ""Code"": ""BAD"", ""Rewards"": [ { ""Prefab"": ""Unobtainium"", ""Amount"": 1 } ] },
+                { ""Code"": ""LAST"", ""MaxUses"": 1, ""Rewards"": [ { ""Prefab"": ""Wood"", ""Amount"": 1 } ] },
                 { ""Code"": ""ONCE"", ""MaxUses"": 0, ""Rewards"": [ { ""Prefab"": ""Wood"", ""Amount"": 1 } ] } ] }");
             foreach (var (code, answer) in new[] { ("NOPE", "Code does not exist."), ("OFF", "Code disabled."), ("OLD", "Code expired."),
                 ("VIP", "SteamID not allowed."), ("FULL", "Usage limit reached."), ("BAD", "Reward configuration invalid.") })
@@ -70,6 +71,18 @@ public class RedeemTests
             player.Invoke("Evtavel_SR Redeem Ack", "ONCE", true);
             player.Invoke("Evtavel_SR Redeem Request", "ONCE");
             Assert.Equal("You already redeemed this code.", Answer(player));
+
+            var other = new MemorySocket("76561190000000006");
+            ZNet.instance.Join(other, "Bjorn");
+            player.Invoke("Evtavel_SR Redeem Request", "LAST");
+            other.Invoke("Evtavel_SR Redeem Request", "LAST");
+            Assert.Equal("Usage limit reached.", Answer(other));
+
+            string broken = "{ \"Codes\": [ { \"Code\": \"MINE\" ";
+            File.WriteAllText(server.Config("Editable/Redeem/RedeemCodes.json"), broken);
+            player.Invoke("Evtavel_SR Redeem Request", "EVTAVEL-FEHU");
+            Assert.Equal("Code does not exist.", Answer(player));
+            Assert.Equal(broken, File.ReadAllText(server.Config("Editable/Redeem/RedeemCodes.json")));
         }
 
         using var client = Play.Joined(Play.JoinPackages());

@@ -27,6 +27,8 @@ public class ShopTests
         {
             player.Invoke("Evtavel_Shop RequestTokens");
             Assert.Equal(10, Play.Last(player, "Evtavel_Shop Tokens").ReadInt());
+            player.Invoke("Evtavel_Shop RequestTokens");
+            Assert.Equal(10, Play.Last(player, "Evtavel_Shop Tokens").ReadInt());
         }
     }
 
@@ -79,6 +81,12 @@ public class ShopTests
         using var buyer = Play.Joined(Play.JoinPackages());
         buyer.ToServer.Invoke("Evtavel_Shop ResponceBuy", answer);
         Assert.Equal("Wood x50\nStone x50\nResin x20\n", buyer.Run("inv"));
+
+        string packs = buyer.Config("Editable/RewardPacks.json");
+        File.WriteAllText(packs, File.ReadAllText(packs).Replace("\"Repeatable\"", "\"SPECIAL\""));
+        buyer.Run("key F9");
+        buyer.Run("click Kit Packs");
+        Assert.Contains("[Provisions Pack] | (icon Evtavel fallback kit_packs) | SPECIAL", buyer.Run("show"));
     }
 
     [Fact]
