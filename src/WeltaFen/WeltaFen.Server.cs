@@ -609,7 +609,7 @@ namespace WeltaFen
 
 
         [HarmonyPatch(typeof(Player), "OnSpawned")]
-        private static class Player_SetLocalPlayer_Patch
+        private static class Player_OnSpawned_Patch_Shop
         {
             const string key = "UL_SR_Time";
 
@@ -651,7 +651,7 @@ namespace WeltaFen
             }
 
             [HarmonyPatch(typeof(InventoryGui), "OnRightClickItem")]
-            private static class Player_ConsumeItem_PatchDItem
+            private static class InventoryGui_OnRightClickItem_Patch
             {
                 static DateTime LastActivation;
 

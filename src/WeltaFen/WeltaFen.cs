@@ -583,7 +583,7 @@ namespace WeltaFen
         }
 
         [HarmonyPatch(typeof(FejdStartup), "Awake")]
-        private static class Game_Awake_Patch
+        private static class FejdStartup_Awake_Patch
         {
             private static void Postfix()
             {
@@ -596,7 +596,7 @@ namespace WeltaFen
         }
 
         [HarmonyPatch(typeof(ZNet), "Start")]
-        private static class Game_Awake_Patch2
+        private static class ZNet_Start_Patch
         {
             private static void Postfix()
             {
