@@ -24,7 +24,7 @@ namespace WeltaFen
         private const string VERSION = "420.100.4";
 
         private static ManualLogSource PluginLogger;
-        private static WeltaFen _thistype;
+        private static WeltaFen _instance;
         private static AssetBundle asset;
         private static FileSystemWatcher fsw;
         private static ConfigEntry<KeyCode> Hotkey;
@@ -96,11 +96,6 @@ namespace WeltaFen
             get { return SystemInfo.graphicsDeviceType == UnityEngine.Rendering.GraphicsDeviceType.Null; }
         }
 
-        private static bool _isServer
-        {
-            get { return SystemInfo.graphicsDeviceType == UnityEngine.Rendering.GraphicsDeviceType.Null; }
-        }
-
         internal static string CurrentUserID
         {
             get { return _localUserID; }
@@ -108,7 +103,7 @@ namespace WeltaFen
 
         private void Awake()
         {
-            _thistype = this;
+            _instance = this;
             PluginLogger = Logger;
             ExternalAssetSystem.Init();
             RedeemSystem.Init(this);
@@ -169,7 +164,7 @@ namespace WeltaFen
 
         private static void InitShopServerSide()
         {
-            HourTokensAmount = _thistype.Config.Bind("Shop", "HourTokensAmount", 10, "How many tokens you get per hour");
+            HourTokensAmount = _instance.Config.Bind("Shop", "HourTokensAmount", 10, "How many tokens you get per hour");
             ShopPath = Path.Combine(Paths.ConfigPath, GUID, "ShopData.cfg");
             TokensPath = Path.Combine(Paths.ConfigPath, GUID, "PlayerTokens.json");
             TokensControlPath = Path.Combine(Paths.ConfigPath, GUID, "AddTokensToPlayer.txt");
@@ -439,7 +434,7 @@ namespace WeltaFen
         {
             if (action != null)
             {
-                _thistype.StartCoroutine(DelayedActionRoutine(action, time));
+                _instance.StartCoroutine(DelayedActionRoutine(action, time));
             }
         }
 
@@ -587,7 +582,7 @@ namespace WeltaFen
         {
             private static void Postfix()
             {
-                if (!_isServer)
+                if (!IsServer)
                 {
                     print("Searching User ID...");
                     CheckUserID();
@@ -600,7 +595,7 @@ namespace WeltaFen
         {
             private static void Postfix()
             {
-                if (!_isServer)
+                if (!IsServer)
                 {
                     print("Searching User ID...");
                     CheckUserID();
