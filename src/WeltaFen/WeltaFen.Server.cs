@@ -257,19 +257,19 @@ namespace WeltaFen
                 {
                     Player player = Player.m_localPlayer;
 
-                    if (player.m_customData.TryGetValue(_lastRewardsID_Key, out string value1))
+                    if (player.m_customData.TryGetValue(_lastRewardsID_Key, out string savedId))
                     {
-                        _currentRewardID = value1;
+                        _currentRewardID = savedId;
                     }
 
-                    if (player.m_customData.TryGetValue(_lastRewardsTime_Key, out string value2))
+                    if (player.m_customData.TryGetValue(_lastRewardsTime_Key, out string savedTime))
                     {
-                        _currentRewardTime = int.Parse(value2);
+                        _currentRewardTime = int.Parse(savedTime);
                     }
 
-                    if (player.m_customData.TryGetValue(_lastRewardsTaken_Key, out string value3))
+                    if (player.m_customData.TryGetValue(_lastRewardsTaken_Key, out string savedTaken))
                     {
-                        _currentTakenReward = int.Parse(value3);
+                        _currentTakenReward = int.Parse(savedTaken);
                     }
 
                     if (_dailyRewardData.Name != _currentRewardID)
@@ -282,21 +282,20 @@ namespace WeltaFen
                         Player.m_localPlayer.m_customData[_lastRewardsTaken_Key] = "0";
                         Player.m_localPlayer.m_customData[_lastRewardsTime_Key] = "-99999999";
                     }
-                    Player player_premium = Player.m_localPlayer;
 
-                    if (player_premium.m_customData.TryGetValue(_lastRewardsID_Key_PREMIUM, out string value1_premium))
+                    if (player.m_customData.TryGetValue(_lastRewardsID_Key_PREMIUM, out string savedIdPremium))
                     {
-                        _currentRewardID_PREMIUM = value1_premium;
+                        _currentRewardID_PREMIUM = savedIdPremium;
                     }
 
-                    if (player_premium.m_customData.TryGetValue(_lastRewardsTime_Key_PREMIUM, out string value2_premium))
+                    if (player.m_customData.TryGetValue(_lastRewardsTime_Key_PREMIUM, out string savedTimePremium))
                     {
-                        _currentRewardTime_PREMIUM = int.Parse(value2_premium);
+                        _currentRewardTime_PREMIUM = int.Parse(savedTimePremium);
                     }
 
-                    if (player_premium.m_customData.TryGetValue(_lastRewardsTaken_Key_PREMIUM, out string value3_premium))
+                    if (player.m_customData.TryGetValue(_lastRewardsTaken_Key_PREMIUM, out string savedTakenPremium))
                     {
-                        _currentTakenReward_PREMIUM = int.Parse(value3_premium);
+                        _currentTakenReward_PREMIUM = int.Parse(savedTakenPremium);
                     }
 
                     if (_dailyRewardData_PREMIUM.Name != _currentRewardID_PREMIUM)
@@ -312,20 +311,16 @@ namespace WeltaFen
 
                     if (ReleasePolicy.SupportsTier("Epic"))
                     {
-                        Player player_epic = Player.m_localPlayer;
-
-                        if (player_epic.m_customData.TryGetValue(_lastRewardsID_Key_EPIC, out string value1_epic)) _currentRewardID_EPIC = value1_epic;
-                        if (player_epic.m_customData.TryGetValue(_lastRewardsTime_Key_EPIC, out string value2_epic)) _currentRewardTime_EPIC = int.Parse(value2_epic);
-                        if (player_epic.m_customData.TryGetValue(_lastRewardsTaken_Key_EPIC, out string value3_epic)) _currentTakenReward_EPIC = int.Parse(value3_epic);
+                        if (player.m_customData.TryGetValue(_lastRewardsID_Key_EPIC, out string savedIdEpic)) _currentRewardID_EPIC = savedIdEpic;
+                        if (player.m_customData.TryGetValue(_lastRewardsTime_Key_EPIC, out string savedTimeEpic)) _currentRewardTime_EPIC = int.Parse(savedTimeEpic);
+                        if (player.m_customData.TryGetValue(_lastRewardsTaken_Key_EPIC, out string savedTakenEpic)) _currentTakenReward_EPIC = int.Parse(savedTakenEpic);
                     }
 
                     if (ReleasePolicy.SupportsTier("Legendary"))
                     {
-                        Player player_leg = Player.m_localPlayer;
-
-                        if (player_leg.m_customData.TryGetValue(_lastRewardsID_Key_LEGENDARY, out string value1_leg)) _currentRewardID_LEGENDARY = value1_leg;
-                        if (player_leg.m_customData.TryGetValue(_lastRewardsTime_Key_LEGENDARY, out string value2_leg)) _currentRewardTime_LEGENDARY = int.Parse(value2_leg);
-                        if (player_leg.m_customData.TryGetValue(_lastRewardsTaken_Key_LEGENDARY, out string value3_leg)) _currentTakenReward_LEGENDARY = int.Parse(value3_leg);
+                        if (player.m_customData.TryGetValue(_lastRewardsID_Key_LEGENDARY, out string savedIdLegendary)) _currentRewardID_LEGENDARY = savedIdLegendary;
+                        if (player.m_customData.TryGetValue(_lastRewardsTime_Key_LEGENDARY, out string savedTimeLegendary)) _currentRewardTime_LEGENDARY = int.Parse(savedTimeLegendary);
+                        if (player.m_customData.TryGetValue(_lastRewardsTaken_Key_LEGENDARY, out string savedTakenLegendary)) _currentTakenReward_LEGENDARY = int.Parse(savedTakenLegendary);
                     }
 
                     if (ReleasePolicy.SupportsTier("Epic") && _dailyRewardData_EPIC.Name != _currentRewardID_EPIC)
