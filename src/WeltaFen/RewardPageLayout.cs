@@ -21,7 +21,7 @@ internal sealed class RewardPageLayout
         layout.DetailsHeight = calendar ? 0 : 150;
         // Fixed height that the cells do not get: 60 plus the row gaps plus 8, plus the details
         // block when not in calendar mode.
-        float availableHeight = 60f + (layout.Rows - 1) * Gap + 8f +
+        float reservedHeight = 60f + (layout.Rows - 1) * Gap + Bottom +
                                 (calendar ? 0f : DetailsGap + layout.DetailsHeight);
         // 32 of horizontal padding and the 48 icon rail come off the width; cells never go below
         // 60.
@@ -29,11 +29,11 @@ internal sealed class RewardPageLayout
         // Spare height is divided across rows, then clamped to 80..126 in calendar mode or 72..104
         // otherwise. Example: height 500, 2 rows, non-calendar: reserved 60+8+8+12+150=238,
         // (500-238)/2=131, clamped to 104.
-        layout.CellHeight = Math.Max(calendar ? 80 : 72, Math.Min(calendar ? 126 : 104, (height - availableHeight) / layout.Rows));
+        layout.CellHeight = Math.Max(calendar ? 80 : 72, Math.Min(calendar ? 126 : 104, (height - reservedHeight) / layout.Rows));
         // 16 of grid padding plus the cells and the gaps between rows.
         layout.GridHeight = 16f + layout.Rows * layout.CellHeight + (layout.Rows - 1) * Gap;
         layout.DetailsTop = Intro + layout.GridHeight + DetailsGap;
-        layout.TotalHeight = Intro + layout.GridHeight + 8f + (calendar ? 0f : DetailsGap + layout.DetailsHeight);
+        layout.TotalHeight = Intro + layout.GridHeight + Bottom + (calendar ? 0f : DetailsGap + layout.DetailsHeight);
         return layout;
     }
 }
